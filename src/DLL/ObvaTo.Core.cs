@@ -63,19 +63,19 @@ namespace ObvaTo
         // rel a partir de uma pasta, sempre com / (valida que esta dentro)
         public static string Relativo(string raiz, string arquivo)
         {
-            string r = Path.GetFullPath(raiz).TrimEnd('\\') + "\\";
+            string r = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string f = Path.GetFullPath(arquivo);
             if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("fora da pasta: " + arquivo);
-            return f.Substring(r.Length).Replace('\\', '/');
+            return f.Substring(r.Length).Replace(Path.DirectorySeparatorChar, '/');
         }
 
         // caminho no disco garantido dentro da raiz
         public static string NoDisco(string raiz, string rel)
         {
             ValidarCaminho(rel);
-            string r = Path.GetFullPath(raiz).TrimEnd('\\') + "\\";
-            string f = Path.GetFullPath(Path.Combine(r, rel.Replace('/', '\\')));
+            string r = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string f = Path.GetFullPath(Path.Combine(r, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("fora da pasta: " + rel);
             return f;

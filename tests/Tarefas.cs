@@ -120,6 +120,27 @@ namespace ObvaTo.Testes
         }
 
         [Fact]
+        public void TrocaInterrompidaEDesfeitaNaProximaExecucao()
+        {
+            using (var c = new Cenario())
+            {
+                Cenario.Escrever(c.Cliente, "b.txt", "b");
+                Cenario.Assinar(c.Cliente, Cenario.Manifesto(1, c.Cliente, "b.txt"));
+                // o processo morreu no meio da troca: b.txt ja era da v2 e c.txt tinha entrado
+                string rollback = Path.Combine(c.Estado, "rollback");
+                Cenario.Escrever(rollback, "andamento.txt", "v1 -> v2");
+                Cenario.Escrever(rollback, "arquivos/b.txt", "b");
+                Cenario.Escrever(rollback, "novos.txt", "c.txt\n");
+                Cenario.Escrever(c.Cliente, "b.txt", "b v2");
+                Cenario.Escrever(c.Cliente, "c.txt", "c v2");
+                Assert.True(c.Motor().Executar(false));
+                Assert.Equal("b", Cenario.Ler(c.Cliente, "b.txt"));
+                Assert.False(File.Exists(Path.Combine(c.Cliente, "c.txt")));
+                Assert.False(Directory.Exists(rollback));
+            }
+        }
+
+        [Fact]
         public void RecusaManifestoAdulteradoAntigoRevogadoEEnderecoSemHttps()
         {
             using (var c = new Cenario())

@@ -27,7 +27,7 @@ namespace System.Security.Cryptography
     public sealed class CngKey : IDisposable
     {
         const int MAGICA_P256 = 0x31534345; // "ECS1": chave publica ECDSA P-256
-        internal static readonly X9ECParameters P256 = NistNamedCurves.GetByName("P-256");
+        static readonly X9ECParameters P256 = NistNamedCurves.GetByName("P-256");
         internal ECPublicKeyParameters Publica;
 
         // BCRYPT_ECCKEY_BLOB: magica, tamanho da coordenada, X, Y

@@ -142,7 +142,7 @@ namespace ObvaTo.Testes
         {
             if (!Process.GetCurrentProcess().MainModule.FileName.StartsWith(Path.GetTempPath())) return 99;
             Motor m = new Cenario(a[0]).Motor(a[1], Convert.FromBase64String(a[2]));
-            return m.Executar(true) && m.LauncherAtualizado ? 0 : 1;
+            return !m.Executar(true) ? 1 : m.LauncherAtualizado ? 0 : 2;
         }
     }
 

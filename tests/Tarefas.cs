@@ -207,9 +207,14 @@ namespace ObvaTo.Testes
 
                 using (var s = new Servidor(c.Site))
                 {
-                    Process p = Cenario.Rodar(mono, Cenario.Bin("ObvaTo.Testes.exe") + " " + Cenario.Aspas(c.Pasta)
-                        + " " + s.Url + " " + Convert.ToBase64String(Cenario.Publica));
-                    Assert.Equal(0, p.ExitCode);
+                    string args = Cenario.Bin("ObvaTo.Testes.exe") + " " + Cenario.Aspas(c.Pasta)
+                        + " " + s.Url + " " + Convert.ToBase64String(Cenario.Publica);
+                    // o .old nao sai do caminho: a troca falha, o exe fica e o cliente segue pronto
+                    Directory.CreateDirectory(mono + ".old");
+                    Assert.Equal(2, Cenario.Rodar(mono, args).ExitCode);
+                    Assert.Equal(velho, File.ReadAllBytes(mono));
+                    Directory.Delete(mono + ".old");
+                    Assert.Equal(0, Cenario.Rodar(mono, args).ExitCode);
                 }
                 Assert.Equal("launcher novo", File.ReadAllText(mono));
                 Assert.Equal(velho, File.ReadAllBytes(mono + ".old"));

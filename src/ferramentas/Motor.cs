@@ -505,10 +505,16 @@ namespace ObvaTo {
                 if (tmp != null) {
                     string antigo = meuExe + ".old";
                     try { if (File.Exists(antigo)) File.Delete(antigo); } catch { }
-                    File.Move(meuExe, antigo);                  // o exe rodando pode ser renomeado, nao sobrescrito
-                    File.Move(tmp, meuExe);
-                    Registrar("launcher atualizado (reinicie o launcher)");
-                    LauncherAtualizado = true;
+                    try {
+                        File.Move(meuExe, antigo);                  // o exe rodando pode ser renomeado, nao sobrescrito
+                        File.Move(tmp, meuExe);
+                        Registrar("launcher atualizado (reinicie o launcher)");
+                        LauncherAtualizado = true;
+                    } catch (Exception ex) {
+                        // o launcher em uso volta ao lugar; o cliente ja esta pronto
+                        if (!File.Exists(meuExe)) File.Move(antigo, meuExe);
+                        Registrar("launcher nao foi atualizado: " + ex.Message);
+                    }
                 }
                 try { Directory.Delete(pastaTmp, true); } catch { }
             }

@@ -522,10 +522,19 @@ namespace ObvaTo
                 {
                     string velho = meuExe + ".old";
                     try { if (File.Exists(velho)) File.Delete(velho); } catch { }
-                    File.Move(meuExe, velho);
-                    File.Move(lz, meuExe);
-                    Registrar("launcher atualizado (reinicie o launcher)");
-                    LauncherAtualizado = true;
+                    try
+                    {
+                        File.Move(meuExe, velho);
+                        File.Move(lz, meuExe);
+                        Registrar("launcher atualizado (reinicie o launcher)");
+                        LauncherAtualizado = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        // o launcher em uso volta ao lugar; o cliente ja esta pronto
+                        if (!File.Exists(meuExe)) File.Move(velho, meuExe);
+                        Registrar("launcher nao foi atualizado: " + ex.Message);
+                    }
                 }
                 // o launcher nao e arquivo do cliente: nao e retomavel, limpa
                 try { Directory.Delete(tmpAtu, true); } catch { }

@@ -165,24 +165,24 @@ namespace ObvaTo {
                         using (FileStream f = new FileStream(part, retomou ? FileMode.Append : FileMode.Create)) {
                             byte[] b = new byte[65536]; int n;
                             long recebido = inicio;
-                            Stopwatch rel2 = Stopwatch.StartNew();
+                            Stopwatch relogio = Stopwatch.StartNew();
                             long ultMs = 0, gravadoIni = recebido;
                             while ((n = s.Read(b, 0, b.Length)) > 0) {
                                 recebido += n;
                                 if (recebido > e.Tamanho) throw new InvalidDataException("maior que o esperado");
                                 f.Write(b, 0, n);
-                                if (rel2.ElapsedMilliseconds - ultMs > 300) {
-                                    ultMs = rel2.ElapsedMilliseconds;
+                                if (relogio.ElapsedMilliseconds - ultMs > 300) {
+                                    ultMs = relogio.ElapsedMilliseconds;
                                     double mb = (recebido - gravadoIni) / 1048576.0;
-                                    double mbps = mb / Math.Max(0.001, rel2.Elapsed.TotalSeconds);
+                                    double mbps = mb / Math.Max(0.001, relogio.Elapsed.TotalSeconds);
                                     Andamento(string.Format("Baixando {0}/{1}: {2:0.0} de {3:0.0} MB  ({4:0.0} MB/s)",
                                         baixandoN, baixandoTotal, recebido / 1048576.0, e.Tamanho / 1048576.0, mbps));
                                 }
                             }
-                            if (rel2.Elapsed.TotalSeconds > 0.5)
+                            if (relogio.Elapsed.TotalSeconds > 0.5)
                                 Registrar(string.Format("baixado {0}: {1:0.0} MB em {2:0.0} s ({3:0.0} MB/s)",
-                                    rel, (recebido - gravadoIni) / 1048576.0, rel2.Elapsed.TotalSeconds,
-                                    (recebido - gravadoIni) / 1048576.0 / rel2.Elapsed.TotalSeconds));
+                                    rel, (recebido - gravadoIni) / 1048576.0, relogio.Elapsed.TotalSeconds,
+                                    (recebido - gravadoIni) / 1048576.0 / relogio.Elapsed.TotalSeconds));
                         }
                     }
                 }
@@ -760,18 +760,18 @@ namespace ObvaTo {
             try {
                 Identidade id = Identidade.Abrir(O.Estado, false, Registrar);
                 EnviarFila(id);
-                string manifeston = Cripto.Sha256Arquivo(Path.Combine(O.Cliente, "manifest.txt"));
+                string hashManifesto = Cripto.Sha256Arquivo(Path.Combine(O.Cliente, "manifest.txt"));
                 // marcador de bloqueio local: informado ao servidor como "reparado"
                 string marcador = Path.Combine(O.DadosCliente, ARQUIVO_BLOQUEIO);
                 string reparado = File.Exists(marcador) ? "1" : "0";
                 for (int tentativa = 0; tentativa < 3; tentativa++) {
                     string d = Desafio(id, "sessao");
                     string versao = (Alvo != null ? Alvo.Versao : 0).ToString();
-                    string a = id.Assinar("PGV2|sessao|" + d + "|" + id.Id + "|" + versao + "|" + manifeston + "|" +
+                    string a = id.Assinar("PGV2|sessao|" + d + "|" + id.Id + "|" + versao + "|" + hashManifesto + "|" +
                         VersaoLauncher() + "|2.0|" + reparado);
                     int status;
                     string r = PostarGuard("sessao.php", "instalacao=" + id.Id + "&desafio=" + d + "&assinatura=" + E(a) +
-                        "&versao=" + versao + "&manifesto=" + manifeston + "&versao_launcher=" + VersaoLauncher() + "&versao_guard=2.0&reparado=" + reparado, out status);
+                        "&versao=" + versao + "&manifesto=" + hashManifesto + "&versao_launcher=" + VersaoLauncher() + "&versao_guard=2.0&reparado=" + reparado, out status);
                     string token = Campo(r, "token"), chaveSessao = Campo(r, "chave"), refSessao = Campo(r, "ref");
                     if (status == 200 && token != null && Regex.IsMatch(token, "^[0-9a-f]{64}$") &&
                         chaveSessao != null && Regex.IsMatch(chaveSessao, "^[0-9a-f]{64}$")) {

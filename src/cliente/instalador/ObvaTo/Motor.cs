@@ -241,14 +241,14 @@ namespace ObvaTo
                     try
                     {
                         string p = t.MainModule.FileName;
-                        if (string.Equals(Path.GetDirectoryName(p), Path.GetFullPath(O_Trim(cliente)), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(Path.GetDirectoryName(p), Path.GetFullPath(Trim(cliente)), StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
                     catch { return true; } // sem ler o caminho, nao da para provar que e de fora
                 }
             return false;
         }
-        static string O_Trim(string s)
+        static string Trim(string s)
         { return s.TrimEnd('\\'); }
 
         void ProcurarCodigoExterno()
@@ -505,7 +505,7 @@ namespace ObvaTo
             }
 
             trocados = new List<string>();
-            foreach (var new_ in baixados) trocados.Add(new_.Key.Caminho);
+            foreach (var b in baixados) trocados.Add(b.Key.Caminho);
 
             if (semConserto.Count == 0)
             {

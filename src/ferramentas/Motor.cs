@@ -147,7 +147,7 @@ namespace ObvaTo {
         // Arquivo invalido e apagado: nunca vira arquivo do Melvavia.
         // Devolve o caminho do arquivo temporario validado, ou null.
         private string BaixarConferido(string rel, Entrada e) {
-            string tmp = Path.Combine(O.Cliente, ".melvavia-temp");
+            string tmp = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             Directory.CreateDirectory(tmp);
             string part = Path.Combine(tmp, e.Hash.ToLowerInvariant() + ".part");
             try {
@@ -205,7 +205,7 @@ namespace ObvaTo {
         private string ExtrairConferido(string rel, Entrada e) {
             string zip = Path.Combine(O.Raiz, "reparo", "cliente.zip");
             if (e == null || !File.Exists(zip)) return null;
-            string tmp = Path.Combine(O.Cliente, ".melvavia-temp");
+            string tmp = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             Directory.CreateDirectory(tmp);
             string pronto = Path.Combine(tmp, Guid.NewGuid().ToString("N"));
             try {
@@ -450,7 +450,7 @@ namespace ObvaTo {
             }
 
             // ---- substituicao: ou entra tudo ou nada -----
-            string pastaTmp = Path.Combine(O.Cliente, ".melvavia-temp");
+            string pastaTmp = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             if (Atualizando && falhou.Count > 0) {
                 // download incompleto NUNCA troca nada na pasta do cliente
                 foreach (KeyValuePair<Problema, string> d in baixados) {

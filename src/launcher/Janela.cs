@@ -89,7 +89,7 @@ namespace ObvaTo
                 Text = t, BackColor = c, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Location = p, Size = s, Font = new Font("Segoe UI Semibold", tam), Cursor = Cursors.Hand
             };
-            b.FlatAppearance.BorderColor = Color.FromArgb(0, 0, 0);
+            b.FlatAppearance.BorderColor = Color.Black;
             return b;
         }
 

@@ -126,7 +126,7 @@ namespace ObvaTo
         // O arquivo so e aceito se o hash bater com o manifesto assinado.
         string BaixarConferido(string rel, Entrada e)
         {
-            string dir = Path.Combine(O.Cliente, ".melvavia-temp");
+            string dir = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             Directory.CreateDirectory(dir);
             string parcial = Path.Combine(dir, e.Hash.ToLowerInvariant() + ".part");
             try
@@ -199,7 +199,7 @@ namespace ObvaTo
         {
             string zip = Path.Combine(O.Raiz, "reparo", "cliente.zip");
             if (e == null || !File.Exists(zip)) return null;
-            string tmp = Path.Combine(O.Cliente, ".melvavia-temp");
+            string tmp = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             Directory.CreateDirectory(tmp);
             string outp = Path.Combine(tmp, Guid.NewGuid().ToString("N"));
             try
@@ -453,7 +453,7 @@ namespace ObvaTo
                 if (baixado == null) { semConserto.Add(p); continue; }
                 baixados.Add(new KeyValuePair<Problema, string>(p, baixado));
             }
-            string tmpAtu = Path.Combine(O.Cliente, ".melvavia-temp");
+            string tmpAtu = Path.Combine(O.Cliente, Regras.PASTA_TEMP);
             if (Atualizando && semConserto.Count > 0)
             {
                 // mantidos para a retomada: nao precisa baixar de novo a cada tentativa

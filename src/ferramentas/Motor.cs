@@ -411,8 +411,8 @@ namespace ObvaTo {
             List<KeyValuePair<Problema, string>> baixados = new List<KeyValuePair<Problema, string>>();  // (item, arquivo temporario conferido)
 
             int n = 0;
-            int totalDl = 0; foreach (Problema pp in Problemas) if (pp.Tipo != "nao_autorizado") totalDl++;
-            baixandoTotal = totalDl; baixandoN = 0;
+            baixandoTotal = 0; foreach (Problema pp in Problemas) if (pp.Tipo != "nao_autorizado") baixandoTotal++;
+            baixandoN = 0;
             HashSet<string> veioDaCopiaOficial = new HashSet<string>();  // veio do zip do instalador
             foreach (Problema p in Problemas) {
                 Progresso(60 + (++n) * 30 / Math.Max(1, Problemas.Count));
@@ -749,7 +749,7 @@ namespace ObvaTo {
         }
 
         public bool PedirSessao() {
-            DirectoryInfo di = Directory.CreateDirectory(O.DadosCliente);
+            Directory.CreateDirectory(O.DadosCliente);
             // apaga sessoes anteriores antes de pedir uma nova
             foreach (string velho in new[] { Path.Combine(O.DadosCliente, ARQUIVO_SESSAO),
                                              Path.Combine(O.DadosCliente, ARQUIVO_SESSAO_V2) }) {
